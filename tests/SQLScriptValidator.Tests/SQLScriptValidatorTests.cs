@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace SQLScriptValidator.Tests
+{
+    public class SQLScriptValidatorTests
+    {
+        // Writes pairs of (relative path, content) into a new temporary folder.
+        static string Folder(params string[] files)
+        {
+            var root = Directory.CreateTempSubdirectory().FullName;
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                var path = Path.Combine(root, files[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, files[i + 1]);
+            }
+            return root;
+        }
+
+        [Fact]
+        public void FindsHardcodedReferenceInNestedFiles()
+        {
+            var root = Folder("a/b/bad.sql", "GO\n    USE [Shop-master].[dbo]\nGO", "c/good.sql", "GO");
+            var result = new SQLScriptValidator(root).ValidateSQLScripts("Shop");
+            Assert.False(result.IsValid);
+            var issue = Assert.Single(result.Issues);
+            Assert.Equal(Path.Combine(root, "a/b/bad.sql"), issue.FilePath);
+            var line = Assert.Single(issue.LineDetails);
+            Assert.Equal(2, line.LineNumber);
+            Assert.Equal("USE [Shop-master].[dbo]", line.Content);
+        }
+
+        [Fact]
+        public void Rules()
+        {
+            Assert.True(new SQLScriptValidator(Folder("a.txt", "[Shop-master].[dbo]")).ValidateSQLScripts("Shop").IsValid);
+            var root = Folder("a.sql", "[Shop].[dbo]", "b.sql", "[Shop-master].[dbo]");
+            var issue = Assert.Single(new SQLScriptValidator(root, "[{0}].[dbo]").ValidateSQLScripts("Shop").Issues);
+            Assert.Equal(Path.Combine(root, "a.sql"), issue.FilePath);
+            Assert.Throws<ArgumentException>(() => new SQLScriptValidator(root).ValidateSQLScripts(" "));
+            Assert.Throws<ArgumentNullException>(() => new SQLScriptValidator(null));
+        }
+    }
+}
