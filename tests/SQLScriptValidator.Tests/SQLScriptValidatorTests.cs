@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -17,6 +18,16 @@ namespace SQLScriptValidator.Tests
                 File.WriteAllText(path, files[i + 1]);
             }
             return root;
+        }
+
+        // Runs example/Validate.proj, which loads the built task, as a user would.
+        static (int ExitCode, string Output) Msbuild(string root)
+        {
+            var proj = Path.Combine(AppContext.BaseDirectory, "../../../../../example/Validate.proj");
+            var process = Process.Start(new ProcessStartInfo("dotnet", $"msbuild \"{proj}\" -nr:false -p:SolutionRoot=\"{root}\" -p:ProjectName=Shop") { RedirectStandardOutput = true });
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
         }
 
         [Fact]
@@ -41,6 +52,20 @@ namespace SQLScriptValidator.Tests
             Assert.Equal(Path.Combine(root, "a.sql"), issue.FilePath);
             Assert.Throws<ArgumentException>(() => new SQLScriptValidator(root).ValidateSQLScripts(" "));
             Assert.Throws<ArgumentNullException>(() => new SQLScriptValidator(null));
+        }
+
+        [Fact]
+        public void MSBuildRunsTaskOnFolder()
+        {
+            var (exitCode, output) = Msbuild(Folder("bad.sql", "GO\n  USE [Shop-master].[dbo]", "good.sql", "GO"));
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains("bad.sql : error SQL001", output);
+            Assert.Contains("Line 2: USE [Shop-master].[dbo]", output);
+            Assert.Equal(0, Msbuild(Folder("good.sql", "GO")).ExitCode);
+
+            output = Msbuild(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).Output;
+            Assert.Single(output.Split('\n'), line => line.Contains(": error "));
+            Assert.DoesNotContain("MSB4018", output);
         }
     }
 }
