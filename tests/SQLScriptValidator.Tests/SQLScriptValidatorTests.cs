@@ -5,12 +5,16 @@ using Xunit;
 
 namespace SQLScriptValidator.Tests
 {
-    public class SQLScriptValidatorTests
+    public class SQLScriptValidatorTests : IDisposable
     {
-        // Writes pairs of (relative path, content) into a new temporary folder.
-        static string Folder(params string[] files)
+        readonly string _temp = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose() => Directory.Delete(_temp, true);
+
+        // Writes pairs of (relative path, content) into a new folder under this test's temporary folder.
+        string Folder(params string[] files)
         {
-            var root = Directory.CreateTempSubdirectory().FullName;
+            var root = Directory.CreateDirectory(Path.Combine(_temp, Guid.NewGuid().ToString())).FullName;
             for (int i = 0; i < files.Length; i += 2)
             {
                 var path = Path.Combine(root, files[i]);
@@ -63,7 +67,7 @@ namespace SQLScriptValidator.Tests
             Assert.Contains("Line 2: USE [Shop-master].[dbo]", output);
             Assert.Equal(0, Msbuild(Folder("good.sql", "GO")).ExitCode);
 
-            output = Msbuild(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).Output;
+            output = Msbuild(Path.Combine(_temp, "missing")).Output;
             Assert.Single(output.Split('\n'), line => line.Contains(": error "));
             Assert.DoesNotContain("MSB4018", output);
         }
