@@ -31,7 +31,7 @@ namespace SQLScriptValidator
             var invalidPattern = string.Format(_databaseReferencePattern, projectName);
             var filesWithIssues = sqlFiles.Select(file => new
             {
-                FileName = file,
+                FilePath = file,
                 Lines = File.ReadAllLines(file)
                     .Select((line, index) => new { LineNumber = index + 1, Line = line })
                     .Where(x => x.Line.Contains(invalidPattern))
@@ -42,7 +42,7 @@ namespace SQLScriptValidator
 
             var issues = filesWithIssues.Select(f => new ValidationIssue
             {
-                FilePath = f.FileName,
+                FilePath = f.FilePath,
                 LineDetails = f.Lines.Select(l => new LineDetail
                 {
                     LineNumber = l.LineNumber, 
